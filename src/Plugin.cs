@@ -31,12 +31,13 @@ namespace BelmeNia
             {
                 // Only MenuButton's patches are applied. On failure the plugin keeps running
                 // without the button.
-                harmony.PatchAll(typeof(MenuButton));
+                harmony.CreateClassProcessor(typeof(MenuButton)).Patch();
             }
             catch (Exception e)
             {
                 Log.LogWarning("MenuButton patch failed: " + e.Message);
             }
+            BenchPatches.Register(harmony);
 
             var host = new GameObject("BelmeNia");
             // Hidden and kept across scene loads, so BenchHost ticks every frame in every scene.
