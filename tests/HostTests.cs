@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BelmeNia;
 using Stubs;
 using Xunit;
@@ -32,5 +33,29 @@ public class HostTests
         Assert.Contains("[HISTORY (", Host.Show());
         Host.Command("key " + Settings.Hotkey.Value);
         Assert.DoesNotContain("[HISTORY (", Host.Show());
+    }
+}
+
+public class RunTests
+{
+    [Fact]
+    public void QuickRunOnTwoMoonsSavesAReportAndShowsResults()
+    {
+        Game.Start();
+        Settings.Mode.Value = BenchMode.Full;
+        Settings.Preset.Value = BenchPreset.Quick;
+        Settings.SetSelectedMoons(new[] { "Experimentation", "Assurance" });
+        int before = Directory.GetFiles(ReportStore.RunsDir, "*.json").Length;
+        if (!Host.Show().Contains("[START BENCHMARK]")) Host.Click("BENCHMARK");
+        Assert.True(Host.Click("START BENCHMARK"));
+        Host.WaitRun();
+        var files = Directory.GetFiles(ReportStore.RunsDir, "*.json");
+        Assert.Equal(before + 1, files.Length);
+        var r = BenchJson.DeserializeReport(File.ReadAllText(files.OrderBy(f => File.GetLastWriteTimeUtc(f)).Last()));
+        Assert.Equal(new[] { "41 Experimentation", "220 Assurance" }, r.Moons.Select(m => m.Moon));
+        Assert.All(new[] { r.Orbit, r.Outside, r.Inside, r.ReturnOrbit }, p => Assert.True(p.Frames > 0));
+        Assert.True(r.MemReturnOrbit.TotalUsedMb > 0);
+        Assert.Contains("BENCHMARK COMPLETE", Host.Show());
+        Host.Command("key " + Settings.Hotkey.Value);
     }
 }
