@@ -1122,9 +1122,9 @@ namespace BelmeNia
                     yield return WaitSeconds(1.8f); // settle after load / first fog build
 
                     MemorySnapshot memoryLanded = MemoryProbe.Capture("Landed");
-                    // Only the first moon fills the report's single-moon fields; every moon gets
-                    // its own MoonRunStats.
-                    if (mi == 0)
+                    // Only the first measured moon fills the report's single-moon fields; every moon
+                    // gets its own MoonRunStats.
+                    if (moonStats.Count == 0)
                     {
                         rep.MemLanded = memoryLanded;
                         rep.InteriorName = interiorName;
@@ -1283,22 +1283,21 @@ namespace BelmeNia
 
                     yield return WaitSeconds(2.5f); // let the ship settle back into orbit
                     DismissExternalOverlays();
-
-                    // Return orbit is timed only after the last queue entry, so if that entry is
-                    // skipped by the not-found continue, no return orbit is measured.
-                    if (mi == queue.Count - 1)
-                    {
-                        // Only the final moon measures the return orbit
-                        PositionLookingOutOfShip(round, GameNetworkManager.Instance.localPlayerController);
-                        yield return WaitSeconds(0.4f);
-
-                        yield return MeasurePhase("RETURN ORBIT", "Post-round orbit check", timing.ReturnOrbitSec, returnOrbit, pan, 18f, true);
-                        rep.MemReturnOrbit = MemoryProbe.Capture("ReturnOrbit");
-                        rep.ReturnOrbit = returnOrbit.Compute("ReturnOrbit", 200);
-                        overallBucket.AppendFrom(returnOrbit);
-                    }
                 }
                 // ================= END MOON LOOP =================
+
+                // Return orbit is timed once, after the last measured queue entry.
+                if (!_abortRequested && moonStats.Count > 0)
+                {
+                    // Measured once, after the final moon
+                    PositionLookingOutOfShip(round, GameNetworkManager.Instance.localPlayerController);
+                    yield return WaitSeconds(0.4f);
+
+                    yield return MeasurePhase("RETURN ORBIT", "Post-round orbit check", timing.ReturnOrbitSec, returnOrbit, pan, 18f, true);
+                    rep.MemReturnOrbit = MemoryProbe.Capture("ReturnOrbit");
+                    rep.ReturnOrbit = returnOrbit.Compute("ReturnOrbit", 200);
+                    overallBucket.AppendFrom(returnOrbit);
+                }
 
                 if (moonStats.Count > 0)
                 {

@@ -12,6 +12,9 @@ static class Game
     public static readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     static bool _started;
 
+    public static BenchmarkReport Newest() => BenchJson.DeserializeReport(File.ReadAllText(
+        Directory.GetFiles(ReportStore.RunsDir, "*.json").OrderBy(f => File.GetLastWriteTimeUtc(f)).Last()));
+
     public static void Start()
     {
         if (_started) return;
@@ -49,13 +52,31 @@ public class RunTests
         if (!Host.Show().Contains("[START BENCHMARK]")) Host.Click("BENCHMARK");
         Assert.True(Host.Click("START BENCHMARK"));
         Host.WaitRun();
-        var files = Directory.GetFiles(ReportStore.RunsDir, "*.json");
-        Assert.Equal(before + 1, files.Length);
-        var r = BenchJson.DeserializeReport(File.ReadAllText(files.OrderBy(f => File.GetLastWriteTimeUtc(f)).Last()));
+        Assert.Equal(before + 1, Directory.GetFiles(ReportStore.RunsDir, "*.json").Length);
+        var r = Game.Newest();
         Assert.Equal(new[] { "41 Experimentation", "220 Assurance" }, r.Moons.Select(m => m.Moon));
         Assert.All(new[] { r.Orbit, r.Outside, r.Inside, r.ReturnOrbit }, p => Assert.True(p.Frames > 0));
         Assert.True(r.MemReturnOrbit.TotalUsedMb > 0);
         Assert.Contains("BENCHMARK COMPLETE", Host.Show());
+        Host.Command("key " + Settings.Hotkey.Value);
+    }
+}
+
+public class RunFaultTests
+{
+    [Fact]
+    public void SkippedFirstAndLastMoonsStillFillStatsAndReturnOrbit()
+    {
+        Game.Start();
+        Settings.Mode.Value = BenchMode.Full;
+        Settings.Preset.Value = BenchPreset.Quick;
+        Settings.SetSelectedMoons(new[] { "Nowhere", "Assurance", "Elsewhere" });
+        BenchRunner.StartRun();
+        Host.WaitRun();
+        var r = Game.Newest();
+        Assert.Equal("220 Assurance", r.Moons.Single().Moon);
+        Assert.Equal("Level2Flow", r.InteriorName);
+        Assert.True(r.ReturnOrbit.Frames > 0);
         Host.Command("key " + Settings.Hotkey.Value);
     }
 }
