@@ -49,7 +49,8 @@ public class RunTests
         Settings.Preset.Value = BenchPreset.Quick;
         Settings.SetSelectedMoons(new[] { "Experimentation", "Assurance" });
         int before = Directory.GetFiles(ReportStore.RunsDir, "*.json").Length;
-        if (!Host.Show().Contains("[START BENCHMARK]")) Host.Click("BENCHMARK");
+        if (!Host.Show().Contains("[HISTORY (")) Host.Click("BENCHMARK");
+        Host.Click("RUN BENCHMARK");
         Assert.True(Host.Click("START BENCHMARK"));
         Host.WaitRun();
         Assert.Equal(before + 1, Directory.GetFiles(ReportStore.RunsDir, "*.json").Length);
