@@ -1011,10 +1011,6 @@ namespace BelmeNia
             rep.Orbit = orbitBucket.Compute("Orbit", 200);
             overallBucket.AppendFrom(orbitBucket);
 
-            // An abort during orbit still keeps the orbit samples, but the run returns without a
-            // report.
-            if (_abortRequested) { yield return SafeReturnToMenu(prevSave, prevSlot, null); yield break; }
-
             if (timing.LandOnMoon)
             {
                 // ================= MOON LOOP =================

@@ -81,3 +81,24 @@ public class RunFaultTests
         Host.Command("key " + Settings.Hotkey.Value);
     }
 }
+
+public class AbortTests
+{
+    [Fact]
+    public void HotkeyDuringOrbitAbortsAndKeepsThePartialOrbit()
+    {
+        Game.Start();
+        Settings.Preset.Value = BenchPreset.Quick;
+        int before = Directory.GetFiles(ReportStore.RunsDir, "*.json").Length;
+        BenchRunner.StartRun();
+        for (int i = 0; i < 2000 && BenchRunner.PhaseLabel != "ORBIT"; i++) Host.Frames(1);
+        Host.Frames(60);
+        Host.Command("key " + Settings.Hotkey.Value);
+        Host.WaitRun();
+        Assert.Equal(before + 1, Directory.GetFiles(ReportStore.RunsDir, "*.json").Length);
+        var r = Game.Newest();
+        Assert.True(r.Orbit.Frames > 0);
+        Assert.Empty(r.Moons);
+        Host.Command("key " + Settings.Hotkey.Value);
+    }
+}
