@@ -102,3 +102,36 @@ public class AbortTests
         Host.Command("key " + Settings.Hotkey.Value);
     }
 }
+
+public class QueueTests
+{
+    static BenchmarkReport Run(BenchMode mode)
+    {
+        Settings.Mode.Value = mode;
+        BenchRunner.StartRun();
+        Host.WaitRun();
+        Host.Command("key " + Settings.Hotkey.Value);
+        return Game.Newest();
+    }
+
+    [Fact]
+    public void EachModeBuildsItsQueue()
+    {
+        Game.Start();
+        Settings.Preset.Value = BenchPreset.Quick;
+        Settings.SetSelectedMoons(new[] { "Vow", "March" });
+        Settings.SetSelectedInteriors(new[] { "Auto", "Level2Flow", "Level3Flow" });
+        var interiors = Run(BenchMode.InteriorsOnly);
+        Assert.Equal(new[] { "Level2Flow", "Level3Flow" }, interiors.Moons.Select(m => m.InteriorName));
+        var full = Run(BenchMode.Full);
+        Assert.Equal(new[] { "Level2Flow", "Level2Flow" }, full.Moons.Select(m => m.InteriorName));
+        Assert.Equal(new[] { "56 Vow", "61 March" }, full.Moons.Select(m => m.Moon));
+        var moonsOnly = Run(BenchMode.MoonsOnly);
+        Assert.Equal(2, moonsOnly.Moons.Length);
+        Assert.Equal(0, moonsOnly.Inside.Frames);
+        Settings.Preset.Value = BenchPreset.OrbitOnly;
+        var orbit = Run(BenchMode.Full);
+        Assert.Empty(orbit.Moons);
+        Assert.True(orbit.Orbit.Frames > 0);
+    }
+}
