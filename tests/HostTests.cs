@@ -13,7 +13,7 @@ static class Game
     static bool _started;
 
     public static BenchmarkReport Newest() => BenchJson.DeserializeReport(File.ReadAllText(
-        Directory.GetFiles(ReportStore.RunsDir, "*.json").OrderBy(f => File.GetLastWriteTimeUtc(f)).Last()));
+        Directory.GetFiles(ReportStore.RunsDir, "*.json").Where(f => !f.Contains("_IMP_")).OrderBy(f => File.GetLastWriteTimeUtc(f)).Last()));
 
     public static void Start()
     {
