@@ -28,5 +28,6 @@ public class ReportTests
         Settings.Bind(new ConfigFile(path));
         Assert.Equal(new[] { "Experimentation", "Titan" }, Settings.SelectedMoonList());
         Assert.Equal(BenchPreset.Stress, Settings.Preset.Value);
+        if (Plugin.Instance != null) Settings.Bind(Plugin.Instance.Config);
     }
 }
