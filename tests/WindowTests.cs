@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BelmeNia;
 using Stubs;
 using Xunit;
@@ -26,5 +27,35 @@ public class WindowTests
         Assert.Contains("Test mode = MoonsOnly", cfg);
         Assert.Contains("Theme = Original", cfg);
         Host.Command("key " + Settings.Hotkey.Value);
+    }
+}
+
+public class HistoryTabTests
+{
+    [Fact]
+    public void AvgFpsSortOrdersTheRunList()
+    {
+        Game.Start();
+        foreach (var (id, fps) in new[] { ("20250101-000001", 30f), ("20250101-000002", 90f), ("20250101-000003", 60f) })
+        {
+            var r = new BenchmarkReport { Id = id, Timestamp = id, Preset = "QUICK", MoonActual = "Sorted " + fps };
+            r.Overall.AvgFps = fps;
+            r.Overall.Frames = 100;
+            ReportStore.Save(r);
+        }
+        if (!Host.Show().Contains("[HISTORY (")) Host.Click("BENCHMARK");
+        Host.Click("HISTORY (");
+        Host.Click("AVG FPS");
+        string shown = Host.Show();
+        try
+        {
+            Assert.True(shown.IndexOf("Sorted 90") >= 0 && shown.IndexOf("Sorted 90") < shown.IndexOf("Sorted 60"), shown);
+            Assert.True(shown.IndexOf("Sorted 60") < shown.IndexOf("Sorted 30"));
+        }
+        finally
+        {
+            foreach (var r in ReportStore.All.Where(x => x.MoonActual.StartsWith("Sorted")).ToList()) ReportStore.Delete(r);
+            Host.Command("key " + Settings.Hotkey.Value);
+        }
     }
 }
