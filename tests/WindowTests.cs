@@ -59,3 +59,36 @@ public class HistoryTabTests
         }
     }
 }
+
+public class ResultsTabTests
+{
+    [Fact]
+    public void CompareAgainstABaselineShowsTheDeltas()
+    {
+        Game.Start();
+        BenchmarkReport Make(string id, float fps)
+        {
+            var r = new BenchmarkReport { Id = id, Timestamp = id, Preset = "QUICK", MoonActual = "Compared moon" };
+            r.Overall.AvgFps = fps;
+            r.Overall.Frames = 100;
+            ReportStore.Save(r);
+            return r;
+        }
+        var baseline = Make("20990102-000001", 50f);
+        var current = Make("20250102-000002", 60f);
+        try
+        {
+            BenchUi.OpenResults(current);
+            Host.Frames(2);
+            Assert.Contains("+10.0 FPS (+20%)", Host.Show());
+            Assert.True(Host.Click("CLEAR"));
+            Assert.DoesNotContain("+10.0 FPS", Host.Show());
+        }
+        finally
+        {
+            ReportStore.Delete(baseline);
+            ReportStore.Delete(current);
+            Host.Command("key " + Settings.Hotkey.Value);
+        }
+    }
+}
