@@ -91,4 +91,27 @@ public class ResultsTabTests
             Host.Command("key " + Settings.Hotkey.Value);
         }
     }
+
+    [Fact]
+    public void GraphScopeButtonsNarrowTheZones()
+    {
+        Game.Start();
+        PhaseStats Phase(string name, float sec) => new PhaseStats { Name = name, DurationSec = sec, Frames = 60, AvgFps = 60f, TimelineMs = new[] { 16f, 17f, 16f } };
+        var r = new BenchmarkReport { Id = "20250103-000001", Timestamp = "20250103-000001", Preset = "QUICK", MoonActual = "Graph moon" };
+        r.Overall = Phase("Overall", 70f);
+        r.Orbit = Phase("Orbit", 10f);
+        r.Outside = Phase("Outside", 15f);
+        r.Inside = Phase("Inside", 35f);
+        r.ReturnOrbit = Phase("ReturnOrbit", 10f);
+        BenchUi.OpenResults(r);
+        Host.Frames(2);
+        string all = Host.Show();
+        Assert.Contains("ORBIT (10s)", all);
+        Assert.Contains("INSIDE (35s)", all);
+        Assert.True(Host.Click("INSIDE"));
+        string inside = Host.Show();
+        Assert.Contains("INSIDE (35s)", inside);
+        Assert.DoesNotContain("OUTSIDE (15s)", inside);
+        Host.Command("key " + Settings.Hotkey.Value);
+    }
 }
