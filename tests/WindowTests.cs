@@ -78,6 +78,9 @@ public class ResultsTabTests
         var current = Make("20250102-000002", 60f);
         try
         {
+            // A baseline kept from an earlier test is cleared first, so the same-moon run is picked.
+            BenchUi.OpenResults(current);
+            Host.Click("CLEAR");
             BenchUi.OpenResults(current);
             Host.Frames(2);
             Assert.Contains("+10.0 FPS (+20%)", Host.Show());
