@@ -111,6 +111,11 @@ public class ResultsTabTests
         string all = Host.Show();
         Assert.Contains("ORBIT (10s)", all);
         Assert.Contains("INSIDE (35s)", all);
+        var hover = UnityEngine.Object.FindObjectsOfType<GraphHover>().Single();
+        var area = ((UnityEngine.RectTransform)hover.transform).WorldRect;
+        hover.OnPointerMove(new UnityEngine.EventSystems.PointerEventData { position = new UnityEngine.Vector2(area.xMin + area.width * 0.95f, area.yMin + area.height * 0.5f) });
+        Host.Frames(1);
+        Assert.Contains("@ 66.5 s  ·  RETURN  ·  ", Host.Show());
         Assert.True(Host.Click("INSIDE"));
         string inside = Host.Show();
         Assert.Contains("INSIDE (35s)", inside);
