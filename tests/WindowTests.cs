@@ -15,7 +15,9 @@ public class WindowTests
         Settings.Theme.Value = BenchTheme.Cyan;
         Host.Click("RESULTS");
         Host.Click("RUN BENCHMARK");
+        var cyan = Ui.Main;
         Assert.True(Host.Click("THEME: CYAN"));
+        Assert.NotEqual(cyan, Ui.Main);
         Assert.Equal(BenchTheme.Original, Settings.Theme.Value);
         Assert.True(Host.Click("MOONS ONLY"));
         Assert.True(Host.Click("ALL VANILLA"));
