@@ -641,12 +641,8 @@ namespace BelmeNia
                         BenchPatches.EnforceInputLock(GameNetworkManager.Instance.localPlayerController, false);
                     }
 
-                    // An empty previous name leaves the current one in place, but the slot is
-                    // always restored, including -1.
-                    if (!string.IsNullOrEmpty(prevSaveName))
-                    {
-                        GameNetworkManager.Instance.currentSaveFileName = prevSaveName;
-                    }
+                    // The name and slot are restored as they were, an empty name and -1 included.
+                    GameNetworkManager.Instance.currentSaveFileName = prevSaveName;
 
                     GameNetworkManager.Instance.saveFileNum = prevSaveSlot;
                 }

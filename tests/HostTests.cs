@@ -80,6 +80,19 @@ public class RunFaultTests
         Assert.True(r.ReturnOrbit.Frames > 0);
         Host.Command("key " + Settings.Hotkey.Value);
     }
+
+    [Fact]
+    public void AnEmptyPreviousSaveNameIsRestoredAfterTheRun()
+    {
+        Game.Start();
+        Settings.Preset.Value = BenchPreset.OrbitOnly;
+        GameNetworkManager.Instance.currentSaveFileName = "";
+        BenchRunner.StartRun();
+        Host.WaitRun();
+        Assert.Equal("", GameNetworkManager.Instance.currentSaveFileName);
+        GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile1";
+        Host.Command("key " + Settings.Hotkey.Value);
+    }
 }
 
 public class AbortTests
