@@ -9,7 +9,7 @@ namespace BelmeNia
     // The card is re-skinned off the game's own UI (Ui.ApplyTheme). It is built once and kept
     // alive - ApplyThemeNow() recolours it for a live theme change, and that is a no-op until the
     // HUD has been built.
-    internal static class BenchHud
+    internal static partial class BenchHud
     {
         private static Canvas  _canvas;
         private static Image   _bg;

@@ -19,7 +19,7 @@ namespace BelmeNia
     /// The colours and the building blocks come from Ui. This file only
     /// decides what goes in the card and keeps the numbers up to date.
     /// </summary>
-    static class BenchHud
+    static partial class BenchHud
     {
         // Built once, then just shown and hidden. Stored as fields so
         // Tick() can change the text without having to hunt for objects

@@ -17,7 +17,7 @@ namespace BelmeNia
     /// Runs the benchmark as one coroutine on BenchHost. Tick must run every frame for sampling,
     /// panning, HUD readouts and the abort hotkey.
     /// </summary>
-    internal static class BenchRunner
+    internal static partial class BenchRunner
     {
         /// <summary>
         /// Save name used for the throwaway session. CleanupTempSave removes this file, its
@@ -612,9 +612,9 @@ namespace BelmeNia
 
                     yield return WaitSeconds(1.8f);
                     MemorySnapshot memLanded = MemoryProbe.Capture("Landed");
-                    // Top-level interior, trap and weather fields describe the first moon only;
-                    // every moon is in movedStats.
-                    if (mi == 0)
+                    // Top-level interior, trap and weather fields describe the first measured moon
+                    // only; every moon is in movedStats.
+                    if (movedStats.Count == 0)
                     {
                         completedReport.MemLanded = memLanded;
                         completedReport.InteriorName = interiorName;

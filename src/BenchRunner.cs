@@ -33,7 +33,7 @@ namespace BelmeNia
     ///
     /// Per-frame sampling uses Time.unscaledDeltaTime measured once per frame in Tick.
     /// </summary>
-    internal static class BenchRunner
+    internal static partial class BenchRunner
     {
         /// <summary>
         /// Used as the lobby save name and as the file-name pattern in CleanupTempSave, so any file

@@ -20,7 +20,7 @@ namespace BelmeNia
     ///   are never painted over by later ones.
     /// - Rebuild() always clears the header, tab and body strips.
     /// </summary>
-    internal static class BenchUi
+    internal static partial class BenchUi
     {
         private enum Tab { Run, Results, History }
 
@@ -751,21 +751,21 @@ namespace BelmeNia
             // 1. Avg FPS
             HeroCard(0f, y, cardW, cardH, "AVERAGE FPS",
                 $"{r.Overall.AvgFps:0.0}",
-                $"Avg {r.Overall.AvgMs:0.1} ms  {"·"}  Med {r.Overall.MedianFps:0.0}",
+                $"Avg {r.Overall.AvgMs:0.0} ms  {"·"}  Med {r.Overall.MedianFps:0.0}",
                 baseRun != null ? DeltaText(r.Overall.AvgFps - baseRun.Overall.AvgFps, baseRun.Overall.AvgFps, "FPS") : null,
                 baseRun != null ? DeltaColor(r.Overall.AvgFps - baseRun.Overall.AvgFps, true) : Ui.Main);
 
             // 2. 1% Low FPS
             HeroCard(1f * (cardW + gap), y, cardW, cardH, "1% LOW FPS",
                 $"{r.Overall.Low1Fps:0.0}",
-                $"P99 {r.Overall.P99Ms:0.1} ms  {"·"}  >33ms: {r.Overall.Over33Ms}",
+                $"P99 {r.Overall.P99Ms:0.0} ms  {"·"}  >33ms: {r.Overall.Over33Ms}",
                 baseRun != null ? DeltaText(r.Overall.Low1Fps - baseRun.Overall.Low1Fps, baseRun.Overall.Low1Fps, "FPS") : null,
                 baseRun != null ? DeltaColor(r.Overall.Low1Fps - baseRun.Overall.Low1Fps, true) : Ui.Good);
 
             // 3. 0.1% Low FPS
             HeroCard(2f * (cardW + gap), y, cardW, cardH, "0.1% LOW FPS",
                 $"{r.Overall.Low01Fps:0.0}",
-                $"P99.9 {r.Overall.P999Ms:0.1} ms  {"·"}  Max {r.Overall.MaxMs:0.0} ms",
+                $"P99.9 {r.Overall.P999Ms:0.0} ms  {"·"}  Max {r.Overall.MaxMs:0.0} ms",
                 baseRun != null ? DeltaText(r.Overall.Low01Fps - baseRun.Overall.Low01Fps, baseRun.Overall.Low01Fps, "FPS") : null,
                 baseRun != null ? DeltaColor(r.Overall.Low01Fps - baseRun.Overall.Low01Fps, true) : Ui.Gold);
 
@@ -778,7 +778,7 @@ namespace BelmeNia
 
             // 5. Landing / Hitches
             HeroCard(4f * (cardW + gap), y, cardW, cardH, "LANDING / HITCHES",
-                r.LandingLoadSec > 0f ? $"{r.LandingLoadSec:0.1} s" : "ORBIT ONLY",
+                r.LandingLoadSec > 0f ? $"{r.LandingLoadSec:0.0} s" : "ORBIT ONLY",
                 $"Gameplay >100ms: {r.Overall.Over100Ms}  {"·"}  Load max: {r.LandingSlowestMs:0} ms",
                 baseRun != null && r.LandingLoadSec > 0f && baseRun.LandingLoadSec > 0f 
                     ? DeltaText(r.LandingLoadSec - baseRun.LandingLoadSec, baseRun.LandingLoadSec, "s") : null,
@@ -847,11 +847,11 @@ namespace BelmeNia
                     var mStats = r.Moons[i];
                     TableRow(mBody, i * 32f, leftW, new[] {
                         (mStats.Moon, 0.24f, Ui.Ink),
-                        ($"{mStats.LandingLoadSec:0.1}s", 0.10f, Ui.InkSoft),
+                        ($"{mStats.LandingLoadSec:0.0}s", 0.10f, Ui.InkSoft),
                         ($"{mStats.AvgFps:0.0}", 0.11f, Ui.Main),
                         ($"{mStats.Low1Fps:0.0}", 0.11f, Ui.Good),
                         ($"{mStats.Low01Fps:0.0}", 0.11f, Ui.Gold),
-                        ($"{mStats.MaxMs:0.1}", 0.11f, mStats.MaxMs > 100f ? Ui.Warn : Ui.InkSoft),
+                        ($"{mStats.MaxMs:0.0}", 0.11f, mStats.MaxMs > 100f ? Ui.Warn : Ui.InkSoft),
                         ($"{mStats.Over100Ms}", 0.10f, mStats.Over100Ms > 0 ? Ui.Warn : Ui.Good),
                         ($"{mStats.RamEndMb}M", 0.12f, Ui.InkSoft)
                     });
@@ -983,8 +983,8 @@ namespace BelmeNia
                     (avgFps, 0.14f, Ui.Main),
                     (lowFps, 0.14f, Ui.Good),
                     ($"{p.Low01Fps:0.0}", 0.12f, Ui.Gold),
-                    ($"{p.P99Ms:0.1}", 0.11f, Ui.InkSoft),
-                    ($"{p.MaxMs:0.1}", 0.11f, p.MaxMs > 100f ? Ui.Warn : Ui.InkSoft),
+                    ($"{p.P99Ms:0.0}", 0.11f, Ui.InkSoft),
+                    ($"{p.MaxMs:0.0}", 0.11f, p.MaxMs > 100f ? Ui.Warn : Ui.InkSoft),
                     ($"{p.Over100Ms}", 0.12f, p.Over100Ms > 0 ? Ui.Warn : Ui.Good)
                 });
             py += 34f;
@@ -1088,7 +1088,7 @@ namespace BelmeNia
             string sign = diff >= 0 ? "+" : "";
             string pctSign = pct >= 0 ? "+" : "";
             // Megabytes are shown as whole numbers. Other units use a separate format.
-            string valStr = unit == "MB" ? $"{sign}{diff:0}" : $"{sign}{diff:0.1}";
+            string valStr = unit == "MB" ? $"{sign}{diff:0}" : $"{sign}{diff:0.0}";
             return $"{valStr} {unit} ({pctSign}{pct:0}%)";
         }
 
@@ -1129,6 +1129,7 @@ namespace BelmeNia
             {
                 var empty = Ui.Label(_body, "No benchmark runs recorded yet.", 18f, Ui.InkSoft, TextAlignmentOptions.Center);
                 Ui.Stretch(empty.rectTransform);
+                if (!string.IsNullOrEmpty(_statusNote)) Ui.Place(Ui.Label(_body, _statusNote, 13f, Ui.Main, TextAlignmentOptions.TopLeft), 0f, ih - 22f, iw, 20f);
                 return;
             }
 

@@ -22,7 +22,7 @@ namespace BelmeNia
     // ------------------------------------------------------------
     //  Main UI - dark glass clean interface + RUN/RESULTS/HISTORY tabs
     // ------------------------------------------------------------
-    internal static class BenchUi
+    internal static partial class BenchUi
     {
         /// <summary>
         /// Window size in canvas units, plus the shared padding. Pad is also the body's left inset,

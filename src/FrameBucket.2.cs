@@ -12,7 +12,7 @@ namespace BelmeNia
     /// (~150KB) and percentiles need the sorted array, so this is the honest
     /// representation rather than running-average approximations.
     /// </summary>
-    internal sealed class FrameBucket
+    internal sealed partial class FrameBucket
     {
         /// <summary>
         /// The initial capacity covers about 136 s at 120 FPS before the list first regrows.

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 namespace BelmeNia
 {
     // Per-phase frame collector fed once per rendered frame.
-    internal sealed class FrameBucket
+    internal sealed partial class FrameBucket
     {
         /// <summary>
         /// Frame times are stored in milliseconds; the initial capacity of 16384 avoids early

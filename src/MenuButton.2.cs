@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 namespace BelmeNia
 {
     /// <summary>Orange BENCHMARK button in the main menu.</summary>
-    internal sealed class MenuButton : MonoBehaviour
+    internal sealed partial class MenuButton : MonoBehaviour
     {
         static readonly Color Orange = new(1f, 0.42f, 0.13f);
         static readonly Color Border = new(0.72f, 0.05f, 0.04f);

@@ -16,7 +16,7 @@ namespace BelmeNia
 {
     // Main-menu entry point: a self-sized pill at the canvas top-right, found through the menu's own Canvas,
     // with its label in the game's font.
-    internal sealed class MenuButton : MonoBehaviour
+    internal sealed partial class MenuButton : MonoBehaviour
     {
         private static readonly Color Orange = new Color(1.00f, 0.42f, 0.13f);
         private static readonly Color Border = new Color(0.72f, 0.05f, 0.04f);

@@ -24,7 +24,7 @@ namespace BelmeNia
 
     /// </summary>
 
-    internal static class ReportStore
+    internal static partial class ReportStore
 
     {
 
@@ -307,7 +307,7 @@ namespace BelmeNia
 
                 {
 
-                    sb.AppendLine($"{m.Moon,-20} | {m.LandingLoadSec,4:0.1}s | {m.AvgFps,7:0.0} | {m.Low1Fps,7:0.0} | {m.Low01Fps,7:0.0} | {m.MaxMs,7:0.1} | {m.Over100Ms,6} | {m.RamEndMb,6} | {m.AudioMb,4}M | {m.InteriorName}");
+                    sb.AppendLine($"{m.Moon,-20} | {m.LandingLoadSec,4:0.0}s | {m.AvgFps,7:0.0} | {m.Low1Fps,7:0.0} | {m.Low01Fps,7:0.0} | {m.MaxMs,7:0.0} | {m.Over100Ms,6} | {m.RamEndMb,6} | {m.AudioMb,4}M | {m.InteriorName}");
 
                 }
 
@@ -366,7 +366,7 @@ namespace BelmeNia
                 // Phases with no frames were not run and get no row.
                 if (p == null || p.Frames == 0) return;
 
-                sb.AppendLine($"{p.Name,-14} | {p.DurationSec,3:0}s | {p.AvgFps,7:0.0} | {p.Low1Fps,7:0.0} | {p.Low01Fps,7:0.0} | {p.P99Ms,7:0.1} | {p.MaxMs,7:0.1} | {p.Over33Ms,5} | {p.Over100Ms,6} | {p.RamEndMb,6}");
+                sb.AppendLine($"{p.Name,-14} | {p.DurationSec,3:0}s | {p.AvgFps,7:0.0} | {p.Low1Fps,7:0.0} | {p.Low01Fps,7:0.0} | {p.P99Ms,7:0.0} | {p.MaxMs,7:0.0} | {p.Over33Ms,5} | {p.Over100Ms,6} | {p.RamEndMb,6}");
 
             }
 
@@ -431,7 +431,7 @@ namespace BelmeNia
                 // without a null check.
                 if (r.Inside.Frames > 0 && baseline.Inside.Frames > 0) DiffFps("Inside Avg FPS", baseline.Inside.AvgFps, r.Inside.AvgFps);
 
-                sb.AppendLine($"| **Worst Frame** | `{baseline.Overall.MaxMs:0.0} ms` | **`{r.Overall.MaxMs:0.0} ms`** | `{(r.Overall.MaxMs - baseline.Overall.MaxMs >= 0 ? "+" : "")}{r.Overall.MaxMs - baseline.Overall.MaxMs:0.1} ms` |");
+                sb.AppendLine($"| **Worst Frame** | `{baseline.Overall.MaxMs:0.0} ms` | **`{r.Overall.MaxMs:0.0} ms`** | `{(r.Overall.MaxMs - baseline.Overall.MaxMs >= 0 ? "+" : "")}{r.Overall.MaxMs - baseline.Overall.MaxMs:0.0} ms` |");
 
                 // The format sections are positive;negative;zero, so +3 prints "+3", -2 prints
                 // "-2" and 0 prints "0".
@@ -457,7 +457,7 @@ namespace BelmeNia
 
                 {
 
-                    sb.AppendLine($"| **{m.Moon}** | `{m.LandingLoadSec:0.1}s` | `{m.AvgFps:0.0}` | `{m.Low1Fps:0.0}` | `{m.Low01Fps:0.0}` | `{m.MaxMs:0.1}` | `{m.Over100Ms}` | `{m.RamEndMb} MB` | `{m.AudioMb} MB` |");
+                    sb.AppendLine($"| **{m.Moon}** | `{m.LandingLoadSec:0.0}s` | `{m.AvgFps:0.0}` | `{m.Low1Fps:0.0}` | `{m.Low01Fps:0.0}` | `{m.MaxMs:0.0}` | `{m.Over100Ms}` | `{m.RamEndMb} MB` | `{m.AudioMb} MB` |");
 
                 }
 
@@ -487,7 +487,7 @@ namespace BelmeNia
 
                 sb.AppendLine();
 
-                sb.AppendLine($"**Peak RAM:** `{r.PeakWorkingSetMb} MB` · **Audio RAM (Moon):** `{r.MemLanded.UnpackedAudioMb} MB` · **Landing Load:** `{r.LandingLoadSec:0.1}s` (max `{r.LandingSlowestMs:0.0} ms`)");
+                sb.AppendLine($"**Peak RAM:** `{r.PeakWorkingSetMb} MB` · **Audio RAM (Moon):** `{r.MemLanded.UnpackedAudioMb} MB` · **Landing Load:** `{r.LandingLoadSec:0.0}s` (max `{r.LandingSlowestMs:0.0} ms`)");
 
             }
 
@@ -499,7 +499,7 @@ namespace BelmeNia
 
                 if (p == null || p.Frames == 0) return;
 
-                sb.AppendLine($"| **{label}** | `{p.AvgFps:0.0}` | `{p.Low1Fps:0.0}` | `{p.Low01Fps:0.0}` | `{p.P99Ms:0.1}` | `{p.MaxMs:0.1}` | `{p.Over100Ms}` | `{p.RamEndMb} MB` |");
+                sb.AppendLine($"| **{label}** | `{p.AvgFps:0.0}` | `{p.Low1Fps:0.0}` | `{p.Low01Fps:0.0}` | `{p.P99Ms:0.0}` | `{p.MaxMs:0.0}` | `{p.Over100Ms}` | `{p.RamEndMb} MB` |");
 
             }
 
@@ -511,7 +511,7 @@ namespace BelmeNia
                 // less, pct is reported as 0 instead of dividing by a near-zero value.
                 float d = h - a, pct = a > 0.1f ? (d / a) * 100f : 0f;
 
-                sb.AppendLine($"| **{label}** | `{a:0.0} FPS` | **`{h:0.0} FPS`** | `{(d >= 0 ? "+" : "")}{d:0.1}` ({(pct >= 0 ? "+" : "")}{pct:0.0}%) |");
+                sb.AppendLine($"| **{label}** | `{a:0.0} FPS` | **`{h:0.0} FPS`** | `{(d >= 0 ? "+" : "")}{d:0.0}` ({(pct >= 0 ? "+" : "")}{pct:0.0}%) |");
 
             }
 

@@ -21,7 +21,7 @@ using UnityEngine;
 
 namespace BelmeNia
 {
-    internal static class ReportStore
+    internal static partial class ReportStore
     {
         /// <summary>
         /// Computed once by CurrentProfileName and then reused for the rest of the process; nothing

@@ -14,7 +14,7 @@ namespace BelmeNia
 
     /// <summary>Plugin settings bound to the BepInEx config ([Benchmark] / [UI] / [Controls] sections).</summary>
 
-    internal static class Settings
+    internal static partial class Settings
 
     {
 

@@ -17,7 +17,7 @@ namespace BelmeNia
     /// Every field stays null until Bind assigns it, so calling a helper earlier fails on the null
     /// entry.
     /// </summary>
-    internal static class Settings
+    internal static partial class Settings
     {
         internal static ConfigEntry<BenchPreset> Preset;
         internal static ConfigEntry<BenchMode> Mode;
