@@ -275,9 +275,9 @@ namespace BelmeNia
                 LiveRamMb = MemoryProbe.WorkingSetMbFast();
                 if (_recording && _activeBucket != null)
                 {
-                    _activeBucket.LiveEstimate(out float f, out float u);
-                    LiveFps = f;
-                    LiveLow1 = u;
+                    _activeBucket.LiveEstimate(out float avgFps, out float low1Fps);
+                    LiveFps = avgFps;
+                    LiveLow1 = low1Fps;
                 }
                 else
                 {

@@ -397,7 +397,7 @@ namespace BelmeNia
 
             // The three mode buttons share the 630 width minus two gaps of 8: (630-16)/3 = 204.67
             // each, at x = 0, 212.67 and 425.33.
-            float halfW = (leftW - 16) / 3f;
+            float modeW = (leftW - 16) / 3f;
             var modes = new[]
             {
                 (BenchMode.Full, "FULL (BOTH)"),
@@ -429,7 +429,7 @@ namespace BelmeNia
                     }
                     Rebuild();
                 }, active);
-                Ui.Place(bm.Fill, i * (halfW + 8), 24, halfW, 32);
+                Ui.Place(bm.Fill, i * (modeW + 8), 24, modeW, 32);
             }
 
             var presets = new[] { BenchPreset.Quick, BenchPreset.Standard, BenchPreset.Stress, BenchPreset.OrbitOnly };
@@ -479,8 +479,8 @@ namespace BelmeNia
                 delegate { Settings.Seed.Value = Mathf.Min(99999999, Settings.Seed.Value + 1000); Rebuild(); });
             // Random.Range with int arguments excludes the upper bound, so RANDOM yields a seed
             // from 10000 to 999998.
-            var rb = Ui.MenuButton(_body, "RANDOM", 12.5f, delegate { Settings.Seed.Value = UnityEngine.Random.Range(10000, 999999); Rebuild(); });
-            Ui.Place(rb.Fill, leftW - 94, curY + 8, 94, 34);
+            var randomBtn = Ui.MenuButton(_body, "RANDOM", 12.5f, delegate { Settings.Seed.Value = UnityEngine.Random.Range(10000, 999999); Rebuild(); });
+            Ui.Place(randomBtn.Fill, leftW - 94, curY + 8, 94, 34);
             curY += 54;
 
             // The game-rules option is checked against the BepInEx plugin table by its key.
@@ -493,14 +493,14 @@ namespace BelmeNia
             Ui.Place(Ui.Label(_body, rulesInstalled ? (incRules ? "ON: includes active BaconGameRules (more mines/spawns) for stress testing." : "OFF: isolated from BaconGameRules (pure vanilla mines, traps & spawns).") : "This option works with BaconGameRules. Without it, the game's own rules always apply.", 12f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false), 0, curY + 24, leftW - 210, 18).overflowMode = TextOverflowModes.Ellipsis;
             // incRules is captured at build time, so a click stores its negation and the following
             // Rebuild reads the new value.
-            var rb2 = Ui.MenuButton(_body, !rulesInstalled ? "NEEDS BACONGAMERULES" : (incRules ? "INCLUDE (STRESS)" : "VANILLA (CLEAN)"), 12f, delegate { Settings.IncludeGameRules.Value = !incRules; Rebuild(); }, false, rulesInstalled);
+            var rulesBtn = Ui.MenuButton(_body, !rulesInstalled ? "NEEDS BACONGAMERULES" : (incRules ? "INCLUDE (STRESS)" : "VANILLA (CLEAN)"), 12f, delegate { Settings.IncludeGameRules.Value = !incRules; Rebuild(); }, false, rulesInstalled);
             if (rulesInstalled && incRules)
             {
-                rb2.Normal = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.22f); rb2.Hover = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.34f);
-                rb2.FrameNormal = rb2.FrameHover = Ui.Gold; rb2.Apply(false);
-                if (rb2.Label) rb2.Label.color = Ui.Gold;
+                rulesBtn.Normal = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.22f); rulesBtn.Hover = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.34f);
+                rulesBtn.FrameNormal = rulesBtn.FrameHover = Ui.Gold; rulesBtn.Apply(false);
+                if (rulesBtn.Label) rulesBtn.Label.color = Ui.Gold;
             }
-            Ui.Place(rb2.Fill, leftW - 196, curY + 6, 196, 34);
+            Ui.Place(rulesBtn.Fill, leftW - 196, curY + 6, 196, 34);
             Ui.Place(Ui.Panel(_body, "Div", Ui.Accent(0.1f)), 0, curY + 48, leftW, 1);
             curY += 54;
 
@@ -529,14 +529,14 @@ namespace BelmeNia
 
             var selected = Settings.SelectedMoonList();
             var selectedInteriors = Settings.SelectedInteriorList();
-            // Queue summary. When st.LandOnMoon is false the preset stays in orbit and only the
+            // Queue summary. When timing.LandOnMoon is false the preset stays in orbit and only the
             // first selected moon is named. repeats is the number of landings the START label
             // announces: the count of custom interiors (at least 1) in INTERIORS ONLY, otherwise
             // the number of selected moons.
-            var st = Settings.GetTiming(Settings.Preset.Value);
+            var timing = Settings.GetTiming(Settings.Preset.Value);
             int repeats = 1;
             string selDesc;
-            if (!st.LandOnMoon)
+            if (!timing.LandOnMoon)
                 selDesc = $"ORBIT ONLY ({selected[0].ToUpperInvariant()})";
                 else if (mode == BenchMode.InteriorsOnly)
                 {
@@ -569,7 +569,7 @@ namespace BelmeNia
             Ui.Frame(safeBox.transform, Ui.Line, 1.5f);
             // The queue box repeats the preset label, the selection and the rules state, and names
             // the configured hotkey, so all of it can be checked before starting.
-            Ui.Place(Ui.Label(safeBox.transform, $"QUEUE: {st.Label}  ·  {selDesc}  ·  {(rulesInstalled && incRules ? "GAME RULES ON" : "VANILLA RULES")}\nMove & mouse input LOCKED during run · Isolated temp save (saves 1-3 untouched) · Press [{Settings.Hotkey.Value}] anytime to abort.", 11.8f, Ui.InkSoft, TextAlignmentOptions.TopLeft, true, false), 12, 9, leftW - 24, 52);
+            Ui.Place(Ui.Label(safeBox.transform, $"QUEUE: {timing.Label}  ·  {selDesc}  ·  {(rulesInstalled && incRules ? "GAME RULES ON" : "VANILLA RULES")}\nMove & mouse input LOCKED during run · Isolated temp save (saves 1-3 untouched) · Press [{Settings.Hotkey.Value}] anytime to abort.", 11.8f, Ui.InkSoft, TextAlignmentOptions.TopLeft, true, false), 12, 9, leftW - 24, 52);
 
             // Start Button
             var act = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
@@ -578,7 +578,7 @@ namespace BelmeNia
             // both trailing flags. Example: three moons in FULL mode with a landing preset give
             // START BENCHMARK (3 MOONS).
             bool atMenu = act.name == "MainMenu" && StartOfRound.Instance == null;
-            string startLabel = atMenu ? (repeats > 1 && st.LandOnMoon ? $"START BENCHMARK ({repeats} {(mode == BenchMode.InteriorsOnly ? "INTERIORS" : "MOONS")})" : "START BENCHMARK") : "RETURN TO MAIN MENU TO RUN";
+            string startLabel = atMenu ? (repeats > 1 && timing.LandOnMoon ? $"START BENCHMARK ({repeats} {(mode == BenchMode.InteriorsOnly ? "INTERIORS" : "MOONS")})" : "START BENCHMARK") : "RETURN TO MAIN MENU TO RUN";
             var startBtn = Ui.MenuButton(_body, startLabel, 18.5f, BenchRunner.StartRun, atMenu, atMenu);
             // The start button is pinned to the body bottom at y = 790 - 54 = 736, 52 high.
             Ui.Place(startBtn.Fill, 0, h - 54, leftW, 52);
@@ -1031,8 +1031,8 @@ namespace BelmeNia
             string accentHex = ColorUtility.ToHtmlStringRGB(Ui.Main);
             string graphTitle = $"FRAMETIME TIMELINE ({totalSec:0}s  ·  0-{axisMaxMs:0} ms)  <color=#{accentHex}>CURVE</color>  <color=#37C364>60 FPS</color>  <color=#E1AF32>30 FPS</color>  <color=#FF4C44>SPIKE</color>";
             if (baseRun != null) graphTitle += "  <color=#B9C3D2>DASHED=BASE</color>";
-            var gtit = Ui.Label(gBox.transform, graphTitle, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
-            Ui.Place(gtit, 12, 7, btnX - 20, 18).overflowMode = TextOverflowModes.Ellipsis;
+            var graphTitleLbl = Ui.Label(gBox.transform, graphTitle, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
+            Ui.Place(graphTitleLbl, 12, 7, btnX - 20, 18).overflowMode = TextOverflowModes.Ellipsis;
 
             // hover hint + tooltip crosshair
             var tipHint = Ui.Label(gBox.transform, "Hover over graph for exact timestamp, phase & frametime", 11.5f, Ui.InkFaint, TextAlignmentOptions.MidlineRight, false, true);
@@ -1040,10 +1040,10 @@ namespace BelmeNia
             // The crosshair starts hidden. It and the hint label are passed to GraphHover.Setup
             // together with the same timelines, zones and totalSec used for the texture, so the
             // hover read-out matches what is drawn.
-            var crossY = Ui.Place(Ui.Panel(gBox.transform, "Crosshair", new Color(Ui.Ink.r, Ui.Ink.g, Ui.Ink.b, 0.72f)), gx0, gy0, 1.5f, gh);
-            crossY.gameObject.SetActive(false);
+            var crosshair = Ui.Place(Ui.Panel(gBox.transform, "Crosshair", new Color(Ui.Ink.r, Ui.Ink.g, Ui.Ink.b, 0.72f)), gx0, gy0, 1.5f, gh);
+            crosshair.gameObject.SetActive(false);
             var graphHover = graphRaw.gameObject.AddComponent<GraphHover>();
-            graphHover.Setup(graphRaw.rectTransform, crossY.rectTransform, tipHint, gx0, graphStats.TimelineMs, basePhase != null ? basePhase.TimelineMs : null, zones, totalSec);
+            graphHover.Setup(graphRaw.rectTransform, crosshair.rectTransform, tipHint, gx0, graphStats.TimelineMs, basePhase != null ? basePhase.TimelineMs : null, zones, totalSec);
 
             // Dynamic phase handoff zone labels
             for (int zi = 0; zi < zones.Length; zi++)
@@ -1059,10 +1059,10 @@ namespace BelmeNia
                 Ui.Place(zt, zx + 2, gy0 + 3, zw - 4, 16).overflowMode = TextOverflowModes.Ellipsis;
 
                 // Time tick labels on the x-axis
-                var ticks = Ui.Label(gBox.transform, $"{z.StartSec:0}s", 11f, Ui.InkSoft, zi == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.Top, false, true);
+                var tick = Ui.Label(gBox.transform, $"{z.StartSec:0}s", 11f, Ui.InkSoft, zi == 0 ? TextAlignmentOptions.TopLeft : TextAlignmentOptions.Top, false, true);
                 // The first tick is left-aligned at its zone start. Later ticks are centred by
                 // shifting them 22 left inside a 44-wide box.
-                Ui.Place(ticks, zi == 0 ? zx : zx - 22, gy0 + gh + 4, 44, 16);
+                Ui.Place(tick, zi == 0 ? zx : zx - 22, gy0 + gh + 4, 44, 16);
             }
             // mid handoff ticks if zone wide
             foreach (var z in zones)
@@ -1086,8 +1086,8 @@ namespace BelmeNia
             // bottom.
             var axisTop = Ui.Label(gBox.transform, $"{axisMaxMs:0} ms", 11.5f, Ui.InkSoft, TextAlignmentOptions.TopRight, false, true);
             Ui.Place(axisTop, 4, gy0, 46, 16);
-            var mid60 = Ui.Label(gBox.transform, $"{axisMaxMs * 0.5f:0} ms", 11.5f, Ui.InkFaint, TextAlignmentOptions.MidlineRight, false, false);
-            Ui.Place(mid60, 4, gy0 + gh * 0.45f, 46, 16);
+            var axisMid = Ui.Label(gBox.transform, $"{axisMaxMs * 0.5f:0} ms", 11.5f, Ui.InkFaint, TextAlignmentOptions.MidlineRight, false, false);
+            Ui.Place(axisMid, 4, gy0 + gh * 0.45f, 46, 16);
             var axisBot = Ui.Label(gBox.transform, "0 ms", 11.5f, Ui.InkSoft, TextAlignmentOptions.BottomRight, false, true);
             Ui.Place(axisBot, 4, gy0 + gh - 16, 46, 16);
 
@@ -1130,17 +1130,17 @@ namespace BelmeNia
                 {
                     // A moon's MAX ms turns to the warning colour above 100 ms, and its >100ms
                     // count turns to the warning colour for any non-zero value.
-                    var mv = r.Moons[i];
+                    var moon = r.Moons[i];
                     TableRow(innerSc, i * moonRowH, leftW, new[]
                     {
-                        (mv.Moon, 0.24f, Ui.Ink),
-                        ($"{mv.LandingLoadSec:0.0}s", 0.1f, Ui.InkSoft),
-                        ($"{mv.AvgFps:0.0}", 0.11f, Ui.Main),
-                        ($"{mv.Low1Fps:0.0}", 0.11f, Ui.Good),
-                        ($"{mv.Low01Fps:0.0}", 0.11f, Ui.Gold),
-                        ($"{mv.MaxMs:0.0}", 0.11f, mv.MaxMs > 100f ? Ui.Warn : Ui.InkSoft),
-                        ($"{mv.Over100Ms}", 0.1f, mv.Over100Ms > 0 ? Ui.Warn : Ui.Good),
-                        ($"{mv.RamEndMb}M", 0.12f, Ui.InkSoft)
+                        (moon.Moon, 0.24f, Ui.Ink),
+                        ($"{moon.LandingLoadSec:0.0}s", 0.1f, Ui.InkSoft),
+                        ($"{moon.AvgFps:0.0}", 0.11f, Ui.Main),
+                        ($"{moon.Low1Fps:0.0}", 0.11f, Ui.Good),
+                        ($"{moon.Low01Fps:0.0}", 0.11f, Ui.Gold),
+                        ($"{moon.MaxMs:0.0}", 0.11f, moon.MaxMs > 100f ? Ui.Warn : Ui.InkSoft),
+                        ($"{moon.Over100Ms}", 0.1f, moon.Over100Ms > 0 ? Ui.Warn : Ui.Good),
+                        ($"{moon.RamEndMb}M", 0.12f, Ui.InkSoft)
                     });
                 }
             }
@@ -1218,11 +1218,11 @@ namespace BelmeNia
                 // the +#;-#;0 format: 1850 against 1700 gives "1850 (+150)", and equal values give
                 // "(0)". Without a baseline it reads "1850 MB".
                 if (m == null || (m.TotalUsedMb == 0 && m.UnityAllocMb == 0)) return;
-                string deltaRail = bm != null && bm.TotalUsedMb > 0 ? $"{m.TotalUsedMb} ({(m.TotalUsedMb - bm.TotalUsedMb):+#;-#;0})" : $"{m.TotalUsedMb} MB";
+                string usedText = bm != null && bm.TotalUsedMb > 0 ? $"{m.TotalUsedMb} ({(m.TotalUsedMb - bm.TotalUsedMb):+#;-#;0})" : $"{m.TotalUsedMb} MB";
                 TableRow(memBox.transform, my, rightW, new[]
                 {
                     (m.Label.ToUpperInvariant(), 0.22f, Ui.Ink),
-                    (deltaRail, 0.18f, Ui.Main),
+                    (usedText, 0.18f, Ui.Main),
                     ($"{m.UnityAllocMb} MB", 0.16f, Ui.InkSoft),
                     ($"{m.UnityReservedMb} MB", 0.15f, Ui.InkSoft),
                     ($"{m.MonoUsedMb} MB", 0.13f, Ui.InkSoft),
@@ -1280,19 +1280,19 @@ namespace BelmeNia
             dim.raycastTarget = true;
             Ui.Stretch(dim.rectTransform);
 
-            float MW = w - 108f; float MH = h - 44f; float MX = 54f; float MY = 20f;
-            var modal = Ui.Place(Ui.Panel(_body, "CmpModal", Ui.Window), MX, MY, MW, MH);
+            float modalW = w - 108f; float modalH = h - 44f; float modalX = 54f; float modalY = 20f;
+            var modal = Ui.Place(Ui.Panel(_body, "CmpModal", Ui.Window), modalX, modalY, modalW, modalH);
             modal.raycastTarget = true;
             Ui.Frame(modal.transform, Ui.Main, 2f);
 
             var title = Ui.Label(modal.transform, "CHOOSE BASELINE RUN TO COMPARE AGAINST: " + ShortProfile(current) + current.Preset + " · " + current.MoonActual, 15.5f, Ui.Main, TextAlignmentOptions.TopLeft, false, true);
-            Ui.Place(title, 16, 12, MW - 280, 24).overflowMode = TextOverflowModes.Ellipsis;
+            Ui.Place(title, 16, 12, modalW - 280, 24).overflowMode = TextOverflowModes.Ellipsis;
 
-            var closeC = Ui.MenuButton(modal.transform, "CLOSE [ESC]", 13f, delegate { _comparePickerOpen = false; Rebuild(); });
-            Ui.Place(closeC.Fill, MW - 134, 8, 118, 32);
+            var closeBtn = Ui.MenuButton(modal.transform, "CLOSE [ESC]", 13f, delegate { _comparePickerOpen = false; Rebuild(); });
+            Ui.Place(closeBtn.Fill, modalW - 134, 8, 118, 32);
 
-            var clearC = Ui.MenuButton(modal.transform, "COMPARE OFF", 12.5f, delegate { _baseline = null; _comparePickerOpen = false; Rebuild(); });
-            Ui.Place(clearC.Fill, MW - 266, 8, 124, 32);
+            var clearBtn = Ui.MenuButton(modal.transform, "COMPARE OFF", 12.5f, delegate { _baseline = null; _comparePickerOpen = false; Rebuild(); });
+            Ui.Place(clearBtn.Fill, modalW - 266, 8, 124, 32);
 
             // Filter & Sort buttons
             float fx = 16f; float fy = 48f;
@@ -1320,18 +1320,18 @@ namespace BelmeNia
                 // flips the direction. A newly chosen key starts descending, except MOON and MODE
                 // (Preset), which start ascending so names read from A to Z.
                 string sname = sa ? lbl + (_cmpDesc ? " v" : " ^") : lbl;
-                var sb = Ui.MenuButton(modal.transform, sname, 11.5f, delegate
+                var sortBtn = Ui.MenuButton(modal.transform, sname, 11.5f, delegate
                 {
                     if (_cmpSort == sx) _cmpDesc = !_cmpDesc;
                     else { _cmpSort = sx; _cmpDesc = (sx != HistorySort.Moon && sx != HistorySort.Preset); }
                     Rebuild();
                 }, sa);
-                Ui.Place(sb.Fill, fx, fy, sw, 28);
+                Ui.Place(sortBtn.Fill, fx, fy, sw, 28);
                 fx += sw + 5;
             }
 
             // Import shared runs button
-            var cmpExportFileBtn = Ui.MenuButton(modal.transform, "IMPORT SHARED RUNS...", 12f, delegate {
+            var importSharedBtn = Ui.MenuButton(modal.transform, "IMPORT SHARED RUNS...", 12f, delegate {
                 // IMPORT SHARED RUNS leaves the picker, switches to HISTORY and opens the import
                 // drawer with a fresh scan, because only the HISTORY tab draws that drawer.
                 _comparePickerOpen = false;
@@ -1340,14 +1340,14 @@ namespace BelmeNia
                 _importDrawerOpen = true;
                 Rebuild();
             }, false);
-            cmpExportFileBtn.Normal = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.16f);
-            cmpExportFileBtn.Hover = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.28f);
-            cmpExportFileBtn.FrameNormal = cmpExportFileBtn.FrameHover = Ui.Gold;
-            cmpExportFileBtn.Apply(false);
-            if (cmpExportFileBtn.Label) cmpExportFileBtn.Label.color = Ui.Gold;
-            Ui.Place(cmpExportFileBtn.Fill, MW - 224, fy, 208, 28);
+            importSharedBtn.Normal = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.16f);
+            importSharedBtn.Hover = new Color(Ui.Gold.r, Ui.Gold.g, Ui.Gold.b, 0.28f);
+            importSharedBtn.FrameNormal = importSharedBtn.FrameHover = Ui.Gold;
+            importSharedBtn.Apply(false);
+            if (importSharedBtn.Label) importSharedBtn.Label.color = Ui.Gold;
+            Ui.Place(importSharedBtn.Fill, modalW - 224, fy, 208, 28);
 
-            Ui.Place(Ui.Panel(modal.transform, "Div", Ui.Accent(0.28f)), 16, 84, MW - 32, 1);
+            Ui.Place(Ui.Panel(modal.transform, "Div", Ui.Accent(0.28f)), 16, 84, modalW - 32, 1);
 
             // filter and sort
             IEnumerable<BenchmarkReport> src = ReportStore.All.Where(x => !ReferenceEquals(x, current));
@@ -1368,14 +1368,14 @@ namespace BelmeNia
             if (all.Count == 0)
             {
                 var emp = Ui.Label(modal.transform, "No matching runs found for this filter.\nTry ALL or click IMPORT SHARED RUNS to bring in exported runs from other profiles!", 16f, Ui.InkSoft, TextAlignmentOptions.Center, true, false);
-                Ui.Place(emp, 24, 120, MW - 48, MH - 140);
+                Ui.Place(emp, 24, 120, modalW - 48, modalH - 140);
                 return;
             }
 
             // Rows are 58 high with gaps of 7, so the scroll content height is count*65+12.
             float rowH = 58f, rowGap = 7f;
-            var sc = Ui.Scroller(modal.transform, 16, 92, MW - 32, MH - 104, all.Count * (rowH + rowGap) + 12);
-            float rowW = MW - 42;
+            var sc = Ui.Scroller(modal.transform, 16, 92, modalW - 32, modalH - 104, all.Count * (rowH + rowGap) + 12);
+            float rowW = modalW - 42;
             for (int i = 0; i < all.Count; i++)
             {
                 var run = all[i];
@@ -1512,7 +1512,7 @@ namespace BelmeNia
                 var sx = s.Item1; var lbl = s.Item2; float sw = s.Item3;
                 bool sa = _histSort == sx;
                 string sname = sa ? lbl + (_histDesc ? " v" : " ^") : lbl;
-                var sb = Ui.MenuButton(_body, sname, 11.5f, delegate
+                var sortBtn = Ui.MenuButton(_body, sname, 11.5f, delegate
                 {
                     // Clicking the active key flips the direction. A new key starts descending,
                     // except MOON, MODE and RAM, which start ascending so names run from A to Z
@@ -1521,7 +1521,7 @@ namespace BelmeNia
                     else { _histSort = sx; _histDesc = (sx != HistorySort.Moon && sx != HistorySort.Preset && sx != HistorySort.PeakRam); }
                     Rebuild();
                 }, sa);
-                Ui.Place(sb.Fill, fxh, sy, sw, 28);
+                Ui.Place(sortBtn.Fill, fxh, sy, sw, 28);
                 fxh += sw + 6;
             }
 
@@ -1633,8 +1633,8 @@ namespace BelmeNia
             // HISTORY has no fallback text, so the status line appears only while a note is set.
             if (!string.IsNullOrEmpty(_statusNote))
             {
-                var st = Ui.Label(_body, _statusNote, 13f, Ui.Main, TextAlignmentOptions.TopLeft, false, false);
-                Ui.Place(st, 0, h - 22, w, 20).overflowMode = TextOverflowModes.Ellipsis;
+                var statusLbl = Ui.Label(_body, _statusNote, 13f, Ui.Main, TextAlignmentOptions.TopLeft, false, false);
+                Ui.Place(statusLbl, 0, h - 22, w, 20).overflowMode = TextOverflowModes.Ellipsis;
             }
 
             // full-screen visual import drawer
@@ -1657,8 +1657,8 @@ namespace BelmeNia
             dim.raycastTarget = true;
             Ui.Stretch(dim.rectTransform);
 
-            float MW = w - 96f; float MH = h - 40f; float MX = 48f; float MY = 18f;
-            var modal = Ui.Place(Ui.Panel(_body, "ImpModal", Ui.Window), MX, MY, MW, MH);
+            float modalW = w - 96f; float modalH = h - 40f; float modalX = 48f; float modalY = 18f;
+            var modal = Ui.Place(Ui.Panel(_body, "ImpModal", Ui.Window), modalX, modalY, modalW, modalH);
             modal.raycastTarget = true;
             Ui.Frame(modal.transform, Ui.Gold, 2f);
 
@@ -1667,16 +1667,16 @@ namespace BelmeNia
             // flags of that button.
             int count = _externalCache.Count(e => !e.AlreadyImported);
             var title = Ui.Label(modal.transform, $"SHARED EXPORTS  ·  {_externalCache.Count} FOUND ({count} NEW) IN GAME PERSISTENT EXPORTS", 15f, Ui.Gold, TextAlignmentOptions.TopLeft, false, true);
-            Ui.Place(title, 16, 12, MW - 380, 24).overflowMode = TextOverflowModes.Ellipsis;
+            Ui.Place(title, 16, 12, modalW - 380, 24).overflowMode = TextOverflowModes.Ellipsis;
 
-            var cBtn = Ui.MenuButton(modal.transform, "CLOSE [ESC]", 12.5f, delegate { _importDrawerOpen = false; Rebuild(); });
-            Ui.Place(cBtn.Fill, MW - 130, 8, 114, 32);
+            var closeBtn = Ui.MenuButton(modal.transform, "CLOSE [ESC]", 12.5f, delegate { _importDrawerOpen = false; Rebuild(); });
+            Ui.Place(closeBtn.Fill, modalW - 130, 8, 114, 32);
 
-            var reBtn = Ui.MenuButton(modal.transform, "RESCAN", 12.5f, delegate { _externalCache = ReportStore.ScanExternalRuns(); Rebuild(); });
-            Ui.Place(reBtn.Fill, MW - 224, 8, 86, 32);
+            var rescanBtn = Ui.MenuButton(modal.transform, "RESCAN", 12.5f, delegate { _externalCache = ReportStore.ScanExternalRuns(); Rebuild(); });
+            Ui.Place(rescanBtn.Fill, modalW - 224, 8, 86, 32);
 
             var impAllBtn = Ui.MenuButton(modal.transform, $"IMPORT ALL ({count})", 12.5f, delegate {
-                int impC = 0;
+                int importedCount = 0;
                 // Goes through the cached entries and imports those not yet imported that match
                 // the profile filter. An entry is counted and flagged only when ImportReport
                 // returns a report, so a failed entry stays importable. The drawer closes
@@ -1686,14 +1686,14 @@ namespace BelmeNia
                     if (!e.AlreadyImported && (string.Equals(_importProfileFilter, "ALL", StringComparison.OrdinalIgnoreCase) || string.Equals(e.SourceProfile, _importProfileFilter, StringComparison.OrdinalIgnoreCase)))
                     {
                         var res = ReportStore.ImportReport(e.Report, e.SourceProfile);
-                        if (res != null) { e.AlreadyImported = true; impC++; }
+                        if (res != null) { e.AlreadyImported = true; importedCount++; }
                     }
                 }
-                _statusNote = $"IMPORTED {impC} BENCHMARK RUN(S) FROM OTHER PROFILES";
+                _statusNote = $"IMPORTED {importedCount} BENCHMARK RUN(S) FROM OTHER PROFILES";
                 _importDrawerOpen = false;
                 Rebuild();
             }, count > 0, count > 0);
-            Ui.Place(impAllBtn.Fill, MW - 372, 8, 140, 32);
+            Ui.Place(impAllBtn.Fill, modalW - 372, 8, 140, 32);
 
             // profile sub-filters
             var profList = new List<string> { "ALL" };
@@ -1703,14 +1703,14 @@ namespace BelmeNia
             float pfx = 16f; float pfy = 48f;
             // At most seven profile buttons, ALL included. Each is 9 per character plus 24,
             // clamped to 62..185, so ALL gives 3*9+24 = 51, raised to 62. The loop stops before a
-            // button would pass MW-220, which keeps it clear of the paste button at MW-196.
+            // button would pass modalW-220, which keeps it clear of the paste button at modalW-196.
             foreach (var p in profList.Take(7))
             {
                 bool pa = string.Equals(_importProfileFilter, p, StringComparison.OrdinalIgnoreCase);
                 // Profile names longer than 18 characters show their first 17 and a period.
                 string dN = p.Length > 18 ? p.Substring(0, 17) + "." : p;
                 float pw = Mathf.Clamp(dN.Length * 9f + 24f, 62f, 185f);
-                if (pfx + pw > MW - 220f) break;
+                if (pfx + pw > modalW - 220f) break;
                 var pb = Ui.MenuButton(modal.transform, dN.ToUpperInvariant(), 11.5f, delegate { _importProfileFilter = p; Rebuild(); }, pa);
                 Ui.Place(pb.Fill, pfx, pfy, pw, 28);
                 pfx += pw + 6;
@@ -1729,9 +1729,9 @@ namespace BelmeNia
                 }
                 Rebuild();
             }, false);
-            Ui.Place(pasteBtn.Fill, MW - 196, pfy, 180, 28);
+            Ui.Place(pasteBtn.Fill, modalW - 196, pfy, 180, 28);
 
-            Ui.Place(Ui.Panel(modal.transform, "IDiv", Ui.Accent(0.28f)), 16, 84, MW - 32, 1);
+            Ui.Place(Ui.Panel(modal.transform, "IDiv", Ui.Accent(0.28f)), 16, 84, modalW - 32, 1);
 
             // external runs filtering
             var filteredList = _externalCache.Where(e => string.Equals(_importProfileFilter, "ALL", StringComparison.OrdinalIgnoreCase) || string.Equals(e.SourceProfile, _importProfileFilter, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -1741,13 +1741,13 @@ namespace BelmeNia
             if (filteredList.Count == 0)
             {
                 var emp = Ui.Label(modal.transform, "No shared exported runs found yet.\n\nExports folder: " + ReportStore.SharedDir + $"\nTip: Any run completed in v1.3+ auto-exports here (or click EXPORT / EXPORT ALL in another profile), then click RESCAN — or use PASTE JSON / PATH!", 15f, Ui.InkSoft, TextAlignmentOptions.Center, true, false);
-                Ui.Place(emp, 30, 120, MW - 60, MH - 150);
+                Ui.Place(emp, 30, 120, modalW - 60, modalH - 150);
                 return;
             }
 
             float rowH = 58f, rowGap = 7f;
-            var sc = Ui.Scroller(modal.transform, 16, 92, MW - 32, MH - 104, filteredList.Count * (rowH + rowGap) + 12);
-            float rowW = MW - 42;
+            var sc = Ui.Scroller(modal.transform, 16, 92, modalW - 32, modalH - 104, filteredList.Count * (rowH + rowGap) + 12);
+            float rowW = modalW - 42;
             for (int i = 0; i < filteredList.Count; i++)
             {
                 var ext = filteredList[i];
@@ -1857,19 +1857,19 @@ namespace BelmeNia
             // The title sits at the top and the large value at y 28. The optional delta is
             // right-aligned at y 38, sharing the value's row, and the subtitle sits 24 from the
             // bottom. accent colours only the delta text.
-            var bx = Ui.Place(Ui.Panel(_body, "Hero", Ui.Surface), x, y, w, h);
-            Ui.Frame(bx.transform, Ui.Line, 1.5f);
-            var tT = Ui.Label(bx.transform, title, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
-            Ui.Place(tT, 14, 8, w - 28, 18).characterSpacing = 1.4f;
-            var bL = Ui.Label(bx.transform, big, 34f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true);
-            Ui.Place(bL, 14, 28, w - 28, 40);
+            var card = Ui.Place(Ui.Panel(_body, "Hero", Ui.Surface), x, y, w, h);
+            Ui.Frame(card.transform, Ui.Line, 1.5f);
+            var titleLbl = Ui.Label(card.transform, title, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
+            Ui.Place(titleLbl, 14, 8, w - 28, 18).characterSpacing = 1.4f;
+            var bigLbl = Ui.Label(card.transform, big, 34f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true);
+            Ui.Place(bigLbl, 14, 28, w - 28, 40);
             if (!string.IsNullOrEmpty(delta))
             {
-                var dl = Ui.Label(bx.transform, delta, 14f, accent, TextAlignmentOptions.Right, false, true);
-                Ui.Place(dl, 14, 38, w - 28, 24);
+                var deltaLbl = Ui.Label(card.transform, delta, 14f, accent, TextAlignmentOptions.Right, false, true);
+                Ui.Place(deltaLbl, 14, 38, w - 28, 24);
             }
-            var sL = Ui.Label(bx.transform, sub, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false);
-            Ui.Place(sL, 14, h - 24, w - 28, 18).overflowMode = TextOverflowModes.Ellipsis;
+            var subLbl = Ui.Label(card.transform, sub, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false);
+            Ui.Place(subLbl, 14, h - 24, w - 28, 18).overflowMode = TextOverflowModes.Ellipsis;
         }
 
         private static void TableHeader(Transform parent, float y, float w, (string, float)[] cols)
@@ -1906,8 +1906,8 @@ namespace BelmeNia
                 float width = cw * c.Item2;
                 // The first four cells pass true as the label's last flag, as headings do. Every
                 // cell is cut off with an ellipsis, and the row divider sits Pad below y.
-                bool isNum = i <= 3;
-                var txt = Ui.Label(parent, c.Item1, 14.5f, c.Item3, TextAlignmentOptions.TopLeft, false, isNum);
+                bool bold = i <= 3;
+                var txt = Ui.Label(parent, c.Item1, 14.5f, c.Item3, TextAlignmentOptions.TopLeft, false, bold);
                 Ui.Place(txt, cx, y, width, 24).overflowMode = TextOverflowModes.Ellipsis;
                 cx += width;
             }
@@ -1924,15 +1924,15 @@ namespace BelmeNia
             float btnW = 34f;
             Ui.Place(Ui.Label(parent, label, 16f, Ui.Ink, TextAlignmentOptions.TopLeft, false, true), x, y + 3, w - boxW - 14, 22);
             Ui.Place(Ui.Label(parent, desc, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, false), x, y + Pad, w - boxW - 14, 18).overflowMode = TextOverflowModes.Ellipsis;
-            float bxX = x + w - boxW;
-            var l = Ui.MenuButton(parent, "<", 16f, down);
-            Ui.Place(l.Fill, bxX, y + 8, btnW, 34);
-            var r = Ui.MenuButton(parent, ">", 16f, up);
-            Ui.Place(r.Fill, bxX + boxW - btnW, y + 8, btnW, 34);
-            var vBox = Ui.Place(Ui.Panel(parent, "Val", Ui.Window), bxX + btnW + 4, y + 8, boxW - btnW * 2 - 8, 34);
+            float boxX = x + w - boxW;
+            var leftBtn = Ui.MenuButton(parent, "<", 16f, down);
+            Ui.Place(leftBtn.Fill, boxX, y + 8, btnW, 34);
+            var rightBtn = Ui.MenuButton(parent, ">", 16f, up);
+            Ui.Place(rightBtn.Fill, boxX + boxW - btnW, y + 8, btnW, 34);
+            var vBox = Ui.Place(Ui.Panel(parent, "Val", Ui.Window), boxX + btnW + 4, y + 8, boxW - btnW * 2 - 8, 34);
             Ui.Frame(vBox.transform, Ui.Line, 1.5f);
-            var vt = Ui.Label(vBox.transform, val, 15f, Ui.Main, TextAlignmentOptions.Center, false, true);
-            Ui.Stretch(vt.rectTransform);
+            var valueLbl = Ui.Label(vBox.transform, val, 15f, Ui.Main, TextAlignmentOptions.Center, false, true);
+            Ui.Stretch(valueLbl.rectTransform);
             Ui.Place(Ui.Panel(parent, "Div", Ui.Accent(0.1f)), x, y + 52, w, 1);
         }
 
@@ -1956,16 +1956,16 @@ namespace BelmeNia
             var textComp = Ui.Label(area, value ?? "", 14f, Ui.Main, TextAlignmentOptions.MidlineLeft, false, false);
             Ui.Stretch(textComp.rectTransform);
 
-            var inp = box.gameObject.AddComponent<TMP_InputField>();
-            inp.textViewport = area;
-            inp.textComponent = textComp;
-            inp.placeholder = phTxt;
+            var input = box.gameObject.AddComponent<TMP_InputField>();
+            input.textViewport = area;
+            input.textComponent = textComp;
+            input.placeholder = phTxt;
             // The text is set before the listener is added, so filling in the stored value does
             // not call onChanged.
-            inp.characterLimit = 24;
-            inp.text = value ?? "";
-            inp.onValueChanged.AddListener(v => onChanged?.Invoke(v));
-            return inp;
+            input.characterLimit = 24;
+            input.text = value ?? "";
+            input.onValueChanged.AddListener(v => onChanged?.Invoke(v));
+            return input;
         }
 
         /// <summary>
@@ -2023,16 +2023,16 @@ namespace BelmeNia
             // totalSec is the sum of the durations kept, so the last zone ends at fraction 1 and
             // each zone starts where the previous one ended.
             totalSec = zonesDefs.Sum(x => x.Item2.DurationSec);
-            var zn = new List<Ui.GraphZone>(zonesDefs.Count);
+            var zones = new List<Ui.GraphZone>(zonesDefs.Count);
             float acc = 0f;
             foreach (var (lab, ps, tint) in zonesDefs)
             {
                 float s = acc;
                 float e = acc + ps.DurationSec;
-                zn.Add(new Ui.GraphZone { Label = lab, StartSec = s, EndSec = e, StartFrac = s / totalSec, EndFrac = e / totalSec, Tint = tint });
+                zones.Add(new Ui.GraphZone { Label = lab, StartSec = s, EndSec = e, StartFrac = s / totalSec, EndFrac = e / totalSec, Tint = tint });
                 acc = e;
             }
-            return zn.ToArray();
+            return zones.ToArray();
         }
 
         private static Color DeltaColor(float diff, bool higherBetter)

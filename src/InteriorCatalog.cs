@@ -83,10 +83,10 @@ namespace BelmeNia
                             if (edf == null) continue;
                             var t = edf.GetType();
                             var flow = t.GetProperty("DungeonFlow", AccessTools.all)?.GetValue(edf) as DungeonFlow;
-                            var nameObj = t.GetProperty("DungeonName", AccessTools.all)?.GetValue(edf) as string;
+                            var dungeonName = t.GetProperty("DungeonName", AccessTools.all)?.GetValue(edf) as string;
                             // The loader's DungeonName becomes the label, unless it is blank or
                             // "Default".
-                            TryAddModded(flow, nameObj, seen, modded);
+                            TryAddModded(flow, dungeonName, seen, modded);
                         }
             }
             catch { }
@@ -94,16 +94,16 @@ namespace BelmeNia
             // 2) DawnLib: Dawn.LethalContent.Dungeons (a dictionary's Values, or the collection itself).
             try
             {
-                var ln = AccessTools.TypeByName("Dawn.LethalContent");
-                object dawn = ln?.GetProperty("Dungeons", AccessTools.all)?.GetValue(null);
+                var dawnType = AccessTools.TypeByName("Dawn.LethalContent");
+                object dawn = dawnType?.GetProperty("Dungeons", AccessTools.all)?.GetValue(null);
                 if (dawn != null)
                 {
                     // A dictionary is read through its Values; any other enumerable is walked
                     // directly.
-                    System.Collections.IEnumerable it = (dawn.GetType().GetProperty("Values", AccessTools.all)?.GetValue(dawn)
+                    System.Collections.IEnumerable dungeons = (dawn.GetType().GetProperty("Values", AccessTools.all)?.GetValue(dawn)
                                                          as System.Collections.IEnumerable) ?? (dawn as System.Collections.IEnumerable);
-                    if (it != null)
-                        foreach (var edl in it)
+                    if (dungeons != null)
+                        foreach (var edl in dungeons)
                         {
                             if (edl == null) continue;
                             var t = edl.GetType();
@@ -111,8 +111,8 @@ namespace BelmeNia
                             // name as the fallback.
                             var flow = t.GetProperty("DungeonFlow", AccessTools.all)?.GetValue(edl) as DungeonFlow
                                     ?? t.GetField("DungeonFlow", AccessTools.all)?.GetValue(edl) as DungeonFlow;
-                            var nameObj = t.GetProperty("Name", AccessTools.all)?.GetValue(edl) as string;
-                            TryAddModded(flow, nameObj, seen, modded);
+                            var dungeonName = t.GetProperty("Name", AccessTools.all)?.GetValue(edl) as string;
+                            TryAddModded(flow, dungeonName, seen, modded);
                         }
                 }
             }

@@ -48,10 +48,10 @@ namespace BelmeNia
                 mb._menu = __instance;
 
                 // Use the font of the game's own menu buttons.
-                var ref0 = __instance.menuButtons.GetComponentInChildren<TMP_Text>(true);
+                var menuLabel = __instance.menuButtons.GetComponentInChildren<TMP_Text>(true);
                 // Inactive children are searched too; if no text component is found, Ui.Font is
                 // used.
-                mb.BuildButton(ref0 != null ? ref0.font : Ui.Font);
+                mb.BuildButton(menuLabel != null ? menuLabel.font : Ui.Font);
             }
             catch (Exception e) { Plugin.Log.LogWarning("MenuButton failed: " + e.Message); }
         }

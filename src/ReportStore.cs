@@ -212,12 +212,12 @@ namespace BelmeNia
             string phaseTag = r.Moons != null && r.Moons.Length > 1
                 ? $"{r.Moons.Length}-moons"
                 : Sanitize(string.IsNullOrEmpty(r.MoonActual) ? r.MoonRequested : MoonCatalog.StripNumberPrefix(r.MoonActual));
-            string c = Sanitize(r.Tag);
+            string tag = Sanitize(r.Tag);
             // The base name is Id_Preset_moon plus an optional _Tag, where preset, moon and tag go
             // through Sanitize. For example, Id "A", preset "High", moon "Moon" and tag "gpu test"
             // give "A_High_Moon_gpu-test". The Id is used unsanitized here, unlike in
             // ImportReport.
-            string fileBase = $"{r.Id}_{Sanitize(r.Preset)}_{phaseTag}" + (string.IsNullOrEmpty(c) ? "" : $"_{c}");
+            string fileBase = $"{r.Id}_{Sanitize(r.Preset)}_{phaseTag}" + (string.IsNullOrEmpty(tag) ? "" : $"_{tag}");
 
             // Both paths are stored on the report so that Delete can remove the files and Reload
             // can find the log again.
@@ -551,47 +551,47 @@ namespace BelmeNia
 
             // On a match, Frames is set to 1 so that code which skips zero-frame phases, such as
             // MdRow, still shows the recovered overall row.
-            var oa = Regex.Match(txt, @"Avg FPS\s*:\s*([\d.,]+)\s*FPS\s*\(Avg\s*([\d.,]+)\s*ms\)");
-            if (oa.Success)
+            var avgMatch = Regex.Match(txt, @"Avg FPS\s*:\s*([\d.,]+)\s*FPS\s*\(Avg\s*([\d.,]+)\s*ms\)");
+            if (avgMatch.Success)
             {
                 r.Overall.Name = "Overall";
-                r.Overall.AvgFps = Pf(oa.Groups[1].Value);
-                r.Overall.AvgMs = Pf(oa.Groups[2].Value);
+                r.Overall.AvgFps = Pf(avgMatch.Groups[1].Value);
+                r.Overall.AvgMs = Pf(avgMatch.Groups[2].Value);
                 r.Overall.Frames = 1;
                 any = true;
             }
-            var omed = Regex.Match(txt, @"Median FPS\s*:\s*([\d.,]+)\s*FPS");
-            if (omed.Success) r.Overall.MedianFps = Pf(omed.Groups[1].Value);
+            var medianMatch = Regex.Match(txt, @"Median FPS\s*:\s*([\d.,]+)\s*FPS");
+            if (medianMatch.Success) r.Overall.MedianFps = Pf(medianMatch.Groups[1].Value);
             // "1% Low" also occurs inside "0.1% Low". Regex.Match returns the first hit, the 1%
             // line comes first in the log, and the P99.9 line's tail does not fit "(P99 value
             // ms)", so the 0.1% line is never taken here.
-            var o1 = Regex.Match(txt, @"1% Low\s*:\s*([\d.,]+)\s*FPS\s*\(P99\s*([\d.,]+)\s*ms\)");
-            if (o1.Success)
+            var low1Match = Regex.Match(txt, @"1% Low\s*:\s*([\d.,]+)\s*FPS\s*\(P99\s*([\d.,]+)\s*ms\)");
+            if (low1Match.Success)
             {
-                r.Overall.Low1Fps = Pf(o1.Groups[1].Value);
-                r.Overall.P99Ms = Pf(o1.Groups[2].Value);
+                r.Overall.Low1Fps = Pf(low1Match.Groups[1].Value);
+                r.Overall.P99Ms = Pf(low1Match.Groups[2].Value);
             }
-            var o01 = Regex.Match(txt, @"0\.1% Low\s*:\s*([\d.,]+)\s*FPS\s*\(P99\.9\s*([\d.,]+)\s*ms\)");
-            if (o01.Success)
+            var low01Match = Regex.Match(txt, @"0\.1% Low\s*:\s*([\d.,]+)\s*FPS\s*\(P99\.9\s*([\d.,]+)\s*ms\)");
+            if (low01Match.Success)
             {
-                r.Overall.Low01Fps = Pf(o01.Groups[1].Value);
-                r.Overall.P999Ms = Pf(o01.Groups[2].Value);
+                r.Overall.Low01Fps = Pf(low01Match.Groups[1].Value);
+                r.Overall.P999Ms = Pf(low01Match.Groups[2].Value);
             }
-            var omm = Regex.Match(txt, @"Min / Max\s*:\s*([\d.,]+)\s*/\s*([\d.,]+)\s*FPS\s*\(Worst frame:\s*([\d.,]+)\s*ms\)");
-            if (omm.Success)
+            var minMaxMatch = Regex.Match(txt, @"Min / Max\s*:\s*([\d.,]+)\s*/\s*([\d.,]+)\s*FPS\s*\(Worst frame:\s*([\d.,]+)\s*ms\)");
+            if (minMaxMatch.Success)
             {
-                r.Overall.MinFps = Pf(omm.Groups[1].Value);
-                r.Overall.MaxFps = Pf(omm.Groups[2].Value);
-                r.Overall.MaxMs = Pf(omm.Groups[3].Value);
+                r.Overall.MinFps = Pf(minMaxMatch.Groups[1].Value);
+                r.Overall.MaxFps = Pf(minMaxMatch.Groups[2].Value);
+                r.Overall.MaxMs = Pf(minMaxMatch.Groups[3].Value);
             }
             // The threshold literals must match FormatTextLog's Stutters line character for
             // character.
-            var oh = Regex.Match(txt, @">16\.7ms:\s*(\d+)\s*\|\s*>33\.3ms:\s*(\d+)\s*\|\s*>100ms:\s*(\d+)");
-            if (oh.Success)
+            var stutterMatch = Regex.Match(txt, @">16\.7ms:\s*(\d+)\s*\|\s*>33\.3ms:\s*(\d+)\s*\|\s*>100ms:\s*(\d+)");
+            if (stutterMatch.Success)
             {
-                r.Overall.Over16Ms = Pi(oh.Groups[1].Value);
-                r.Overall.Over33Ms = Pi(oh.Groups[2].Value);
-                r.Overall.Over100Ms = Pi(oh.Groups[3].Value);
+                r.Overall.Over16Ms = Pi(stutterMatch.Groups[1].Value);
+                r.Overall.Over33Ms = Pi(stutterMatch.Groups[2].Value);
+                r.Overall.Over100Ms = Pi(stutterMatch.Groups[3].Value);
             }
 
             // Multiline makes ^ match at the start of each line, so only table rows count. Frames
