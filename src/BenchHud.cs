@@ -81,7 +81,7 @@ namespace BelmeNia
             _stats.text  = $"FPS  <b>{BenchRunner.LiveFps:0}</b>    " +
                            $"1% LOW  <b>{BenchRunner.LiveLow1:0}</b>    " +
                            $"RAM  <b>{BenchRunner.LiveRamMb} MB</b>";
-            _hint.text   = string.Format("INPUT LOCKED  {0}  [{1}] ABORT BENCHMARK", "\u00B7", Settings.Hotkey.Value);
+            _hint.text   = $"INPUT LOCKED  \u00B7  [{Settings.Hotkey.Value}] ABORT BENCHMARK";
 
             // The fill's width comes from its right anchor alone; a progress of 0.4 covers the
             // left 40% of the track, and the clamp keeps values below 0 or above 1 inside it.

@@ -1228,7 +1228,7 @@ namespace BelmeNia
 
                     string moonLabel = mode == BenchMode.InteriorsOnly ? InteriorCatalog.PrettyDisplay(interiorName) : level;
                     PhaseStats s = moonBucket.Compute(moonLabel, 40);
-                    var stats = new MoonRunStats
+                    moonStats.Add(new MoonRunStats
                     {
                         Moon = moonLabel,
                         Weather = weather,
@@ -1243,8 +1243,7 @@ namespace BelmeNia
                         RamLandedMb = memoryLanded.TotalUsedMb,
                         RamEndMb = memoryMoonEnd.TotalUsedMb,
                         AudioMb = memoryLanded.UnpackedAudioMb
-                    };
-                    moonStats.Add(stats);
+                    });
 
                     totalLandingSec += landingTotal;
                     // The report keeps the worst landing frame across moons and the total of slow
@@ -1268,7 +1267,7 @@ namespace BelmeNia
 
                     // Ends the round using the local player's client id, or 0 when there is no
                     // player.
-                    round.EndGameServerRpc((int)(player != null ? (long)player.playerClientId : 0L));
+                    round.EndGameServerRpc(player != null ? (int)player.playerClientId : 0);
                     // Up to 150 s for the ship to be back in its ship phase and done leaving.
                     yield return WaitUntil(() => round.inShipPhase && !round.shipIsLeaving, 150f);
                     if (_abortRequested) break;

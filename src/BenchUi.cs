@@ -572,12 +572,11 @@ namespace BelmeNia
             Ui.Place(Ui.Label(safeBox.transform, $"QUEUE: {timing.Label}  ·  {selDesc}  ·  {(rulesInstalled && incRules ? "GAME RULES ON" : "VANILLA RULES")}\nMove & mouse input LOCKED during run · Isolated temp save (saves 1-3 untouched) · Press [{Settings.Hotkey.Value}] anytime to abort.", 11.8f, Ui.InkSoft, TextAlignmentOptions.TopLeft, true, false), 12, 9, leftW - 24, 52);
 
             // Start Button
-            var act = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
             // Starting is offered only in the MainMenu scene while StartOfRound.Instance is null;
             // anywhere else the button reads RETURN TO MAIN MENU TO RUN, and atMenu is passed for
             // both trailing flags. Example: three moons in FULL mode with a landing preset give
             // START BENCHMARK (3 MOONS).
-            bool atMenu = act.name == "MainMenu" && StartOfRound.Instance == null;
+            bool atMenu = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "MainMenu" && StartOfRound.Instance == null;
             string startLabel = atMenu ? (repeats > 1 && timing.LandOnMoon ? $"START BENCHMARK ({repeats} {(mode == BenchMode.InteriorsOnly ? "INTERIORS" : "MOONS")})" : "START BENCHMARK") : "RETURN TO MAIN MENU TO RUN";
             var startBtn = Ui.MenuButton(_body, startLabel, 18.5f, BenchRunner.StartRun, atMenu, atMenu);
             // The start button is pinned to the body bottom at y = 790 - 54 = 736, 52 high.
@@ -819,10 +818,9 @@ namespace BelmeNia
                     // The baseline is cleared first when it is the run being deleted, so no field
                     // keeps pointing at a removed report. Afterwards the first remaining run is
                     // shown, or nothing if none is left.
-                    BenchmarkReport toDel = r;
-                    if (ReferenceEquals(_baseline, toDel)) _baseline = null;
+                    if (ReferenceEquals(_baseline, r)) _baseline = null;
                     _confirmDelete = null;
-                    ReportStore.Delete(toDel);
+                    ReportStore.Delete(r);
                     _shown = ReportStore.All.Count > 0 ? ReportStore.All[0] : null;
                     _statusNote = "BENCHMARK RUN DELETED";
                     Rebuild();
@@ -831,7 +829,7 @@ namespace BelmeNia
                 confBtn.Hover = Ui.Warn;
                 confBtn.FrameHover = confBtn.FrameNormal = Ui.Warn;
                 confBtn.Apply(false);
-                var cancelBtn = Btn("CANCEL", 82f, delegate { _confirmDelete = null; _statusNote = null; Rebuild(); }, false);
+                Btn("CANCEL", 82f, delegate { _confirmDelete = null; _statusNote = null; Rebuild(); }, false);
             }
             else
             {
@@ -847,7 +845,7 @@ namespace BelmeNia
             if (!string.IsNullOrEmpty(r.LogPath))
                 Btn("LOG PATH", 96f, delegate { _confirmDelete = null; GUIUtility.systemCopyBuffer = r.LogPath; _statusNote = $"LOG PATH COPIED · {r.LogPath}"; Rebuild(); }, false);
 
-            var exp = Btn("EXPORT", 86f, delegate {
+            Btn("EXPORT", 86f, delegate {
                 _confirmDelete = null;
                 // ExportToShared returns the written path or null. The JSON goes to the clipboard
                 // in both cases, so another profile can still bring the run in with paste import.
@@ -857,7 +855,7 @@ namespace BelmeNia
                 Rebuild();
             }, false);
 
-            var copyBtn = Btn("COPY REPORT", 122f, delegate {
+            Btn("COPY REPORT", 122f, delegate {
                 _confirmDelete = null;
                 // COPY REPORT passes the baseline as well, and the status note says BEFORE/AFTER
                 // when a baseline is set.
@@ -1027,12 +1025,11 @@ namespace BelmeNia
             mkScope(GraphScope.All, "ALL", 46, r.Overall);
 
             // The title is cut off with an ellipsis where the leftmost scope button begins.
-            float btnX = px;
             string accentHex = ColorUtility.ToHtmlStringRGB(Ui.Main);
             string graphTitle = $"FRAMETIME TIMELINE ({totalSec:0}s  ·  0-{axisMaxMs:0} ms)  <color=#{accentHex}>CURVE</color>  <color=#37C364>60 FPS</color>  <color=#E1AF32>30 FPS</color>  <color=#FF4C44>SPIKE</color>";
             if (baseRun != null) graphTitle += "  <color=#B9C3D2>DASHED=BASE</color>";
             var graphTitleLbl = Ui.Label(gBox.transform, graphTitle, 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true);
-            Ui.Place(graphTitleLbl, 12, 7, btnX - 20, 18).overflowMode = TextOverflowModes.Ellipsis;
+            Ui.Place(graphTitleLbl, 12, 7, px - 20, 18).overflowMode = TextOverflowModes.Ellipsis;
 
             // hover hint + tooltip crosshair
             var tipHint = Ui.Label(gBox.transform, "Hover over graph for exact timestamp, phase & frametime", 11.5f, Ui.InkFaint, TextAlignmentOptions.MidlineRight, false, true);
@@ -1161,18 +1158,17 @@ namespace BelmeNia
                     // leaves no blank row. With a baseline phase that has frames, AVG and 1% LOW
                     // show the signed difference: 72.4 against 65.0 gives "72.4 (+7.4)".
                     if (p == null || p.Frames == 0) return;
-                    var c = Ui.Ink; var cl = Ui.Main; var cl2 = Ui.Good; var cl3 = Ui.Gold; var cl4 = Ui.InkSoft;
                     string deltaAvg = bp != null && bp.Frames > 0 ? $"{p.AvgFps:0.0} ({FormatSign(p.AvgFps - bp.AvgFps)})" : $"{p.AvgFps:0.0}";
                     string deltaLow = bp != null && bp.Frames > 0 ? $"{p.Low1Fps:0.0} ({FormatSign(p.Low1Fps - bp.Low1Fps)})" : $"{p.Low1Fps:0.0}";
                     TableRow(tableBox.transform, phy, leftW, new[]
                     {
-                        (p.Name.ToUpperInvariant(), 0.18f, c),
-                        ($"{p.DurationSec:0}s", 0.08f, cl4),
-                        (deltaAvg, 0.14f, cl),
-                        (deltaLow, 0.14f, cl2),
-                        ($"{p.Low01Fps:0.0}", 0.12f, cl3),
-                        ($"{p.P99Ms:0.0}", 0.11f, cl4),
-                        ($"{p.MaxMs:0.0}", 0.11f, p.MaxMs > 100 ? Ui.Warn : cl4),
+                        (p.Name.ToUpperInvariant(), 0.18f, Ui.Ink),
+                        ($"{p.DurationSec:0}s", 0.08f, Ui.InkSoft),
+                        (deltaAvg, 0.14f, Ui.Main),
+                        (deltaLow, 0.14f, Ui.Good),
+                        ($"{p.Low01Fps:0.0}", 0.12f, Ui.Gold),
+                        ($"{p.P99Ms:0.0}", 0.11f, Ui.InkSoft),
+                        ($"{p.MaxMs:0.0}", 0.11f, p.MaxMs > 100 ? Ui.Warn : Ui.InkSoft),
                         ($"{p.Over100Ms}", 0.12f, p.Over100Ms > 0 ? Ui.Warn : Ui.Good)
                     });
                     phy += 34;
@@ -1467,8 +1463,8 @@ namespace BelmeNia
                 return btn;
             };
 
-            var copyFolderBtn = Btn("COPY FOLDER", 122f, delegate { GUIUtility.systemCopyBuffer = ReportStore.RunsDir; _statusNote = $"COPIED RUNS FOLDER · {ReportStore.RunsDir}"; Rebuild(); }, false);
-            var exportAllBtn = Btn("EXPORT ALL", 112f, delegate {
+            Btn("COPY FOLDER", 122f, delegate { GUIUtility.systemCopyBuffer = ReportStore.RunsDir; _statusNote = $"COPIED RUNS FOLDER · {ReportStore.RunsDir}"; Rebuild(); }, false);
+            Btn("EXPORT ALL", 112f, delegate {
                 // EXPORT ALL writes every local run to the shared folder and reports the count
                 // that ExportAllLocalToShared returns.
                 int count = ReportStore.ExportAllLocalToShared();
@@ -1494,9 +1490,8 @@ namespace BelmeNia
             Btn("IMPORT SHARED", 148f, delegate { _externalCache = ReportStore.ScanExternalRuns(); _importProfileFilter = "ALL"; _importDrawerOpen = true; Rebuild(); }, true);
 
             float sy = 40;
-            float fxh = 0;
             Ui.Place(Ui.Label(_body, "SORT:", 12.5f, Ui.InkSoft, TextAlignmentOptions.TopLeft, false, true), 0, sy + 5, 48, 20);
-            fxh = 50;
+            float fxh = 50;
             var sortsList = new[]
             {
                 (HistorySort.Date, "DATE", 74f),

@@ -59,7 +59,7 @@ namespace BelmeNia
             if (_zones != null)
                 foreach (var z in _zones) if (frac >= z.StartFrac && frac <= z.EndFrac + 0.001f) { zone = z.Label; break; }
 
-            string txt = $"@ {sec:0.0} s  {"·"}  {zone}  {"·"}  {ms:0.0} ms ({fps:0.0} FPS)";
+            string txt = $"@ {sec:0.0} s  ·  {zone}  ·  {ms:0.0} ms ({fps:0.0} FPS)";
             if (_base != null && _base.Length > 1)
             {
                 float bIdx = frac * (_base.Length - 1);

@@ -76,8 +76,7 @@ namespace BelmeNia
             void CollectSelectable(SelectableLevel sl)
             {
                 if (sl == null || string.IsNullOrWhiteSpace(sl.PlanetName)) return;
-                string p = sl.PlanetName.Trim();
-                TryAddModded(p, seen, modded);
+                TryAddModded(sl.PlanetName.Trim(), seen, modded);
             }
 
             // The list is rebuilt from scratch on every call: vanilla in fixed order, then modded

@@ -761,7 +761,7 @@ namespace BelmeNia
             }
 
             string profilePart = string.IsNullOrEmpty(r.ProfileName) ? "" : $" [{r.ProfileName}]";
-            string headerLine = $"**BelmeNia v{"1.3.0"}**{profilePart} — `{r.Preset}` on **{r.MoonActual}** (Weather: `{r.Weather}`, Seed: `{r.Seed}`, Rules: `{r.GameRules}`, `{r.ModCount}` mods)";
+            string headerLine = $"**BelmeNia v1.3.0**{profilePart} — `{r.Preset}` on **{r.MoonActual}** (Weather: `{r.Weather}`, Seed: `{r.Seed}`, Rules: `{r.GameRules}`, `{r.ModCount}` mods)";
             if (!string.IsNullOrEmpty(r.Tag)) headerLine += $" · `{r.Tag}`";
             sb.AppendLine(headerLine);
             sb.AppendLine($"> {r.Cpu} | {r.Gpu} ({r.VramMb} MB) @ {r.Resolution} | {r.PerfMods}");
