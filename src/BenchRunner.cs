@@ -1253,7 +1253,7 @@ namespace BelmeNia
 
                     if (_abortRequested) break;
 
-                    // ---- 6) Return to orbit before routing to the next moon ----
+                    // ---- Return to orbit before routing to the next moon ----
                     PhaseLabel = stage + "LEAVING";
                     PhaseDetail = "Returning from " + level + " to orbit...";
                     PhaseProgress = 0.88f;

@@ -289,9 +289,9 @@ namespace BelmeNia
             Ui.Stretch(_winBg.rectTransform);
             _winFrame = Ui.Frame(_win, Ui.Line, 2f);
 
-            _headerRow = Ui.Place(Ui.Empty(_win, "Header"), 26, 16, 1528, 44);
-            _tabRow = Ui.Place(Ui.Empty(_win, "Tabs"), 26, 68, 1528, 38);
-            _tabLine = Ui.Place(Ui.Panel(_win, "Line", Ui.Accent(0.32f)), 26, 112, 1528, 1);
+            _headerRow = Ui.Place(Ui.Empty(_win, "Header"), Pad, 16, 1528, 44);
+            _tabRow = Ui.Place(Ui.Empty(_win, "Tabs"), Pad, 68, 1528, 38);
+            _tabLine = Ui.Place(Ui.Panel(_win, "Line", Ui.Accent(0.32f)), Pad, 112, 1528, 1);
             _body = Ui.Place(Ui.Empty(_win, "Body"), Pad, 124, 1528, 790);
         }
 
@@ -326,7 +326,7 @@ namespace BelmeNia
             // 1204 to 1376 and the close button 1386 to 1528, each placed by subtracting from hw.
             float hw = _headerRow.sizeDelta.x;
 
-            var title = Ui.Label(_headerRow, "> BELMENIA  ·  v1.3.0", Pad, Ui.Main, TextAlignmentOptions.TopLeft, false, true);
+            var title = Ui.Label(_headerRow, "> BELMENIA  ·  v1.3.0", 26f, Ui.Main, TextAlignmentOptions.TopLeft, false, true);
             Ui.Place(title, 0, 4, 600, 36).characterSpacing = 1.5f;
 
             // Header line: GPU name, current screen resolution and the number of plugins BepInEx

@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace BelmeNia
 {
-    [BepInPlugin("belmenia", "BelmeNia", "1.0.0")]
+    [BepInPlugin(Guid, "BelmeNia", Version)]
     public class Plugin : BaseUnityPlugin
     {
         internal const string Guid = "belmenia";
